@@ -22,7 +22,7 @@ namespace Quasatro
     {
         // Applica allo spread il layout migliore per le foto date; con afterKey si passa al layout
         // che segue quello indicato nella classifica, ripartendo dal primo in fondo all'elenco.
-        public static void ApplyBest(AlbumProject p, Spread s, List<string> photos, string? afterKey)
+        public static void ApplyBest(AlbumProject p, Spread s, List<string> photos, string? afterKey = null)
         {
             // With no photos the spread is emptied and unlinked from any layout.
             if (photos.Count == 0) { s.Frames.Clear(); s.LayoutKey = null; return; }

@@ -64,6 +64,9 @@ namespace Quasatro
         /// </summary>
         public bool IsText { get { return Kind == TextKind; } }
 
+        /// <summary>Whether the point, in mm, lies inside the item's box (edges included).</summary>
+        public bool Contains(double x, double y) { return x >= X && x <= X + W && y >= Y && y <= Y + H; }
+
         public DecorItem Clone()
         {
             // Every field is a value type or a string, so edits to the copy never reach the

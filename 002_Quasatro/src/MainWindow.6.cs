@@ -161,7 +161,7 @@ namespace Quasatro
             if (MessageBox.Show(this,
                     "È disponibile Quasatro " + newer + " (tu hai la " + Program.Version + ").\n\nAprire la pagina di download?",
                     "Aggiornamento disponibile", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
-                LicenseDialogs.OpenUrl("https://downloads.example/download");
+                LicenseDialogs.OpenUrl(UpdateChecker.DownloadUrl);
         }
 
         void CheckUpdatesNow()

@@ -218,8 +218,8 @@ namespace Quasatro
 
         private void ApplySettings()
         {
-            double pw, ph, bleed, margin, gap, safe, spine;
-            int perSpread;
+            double pw = 0, ph = 0, bleed = 0, margin = 0, gap = 0, safe = 0, spine = 0;
+            int perSpread = 0;
             bool ok = TryNum(tbPageW, out pw) && TryNum(tbPageH, out ph) && TryNum(tbBleed, out bleed)
                    && TryNum(tbMargin, out margin) && TryNum(tbGap, out gap) && TryNum(tbSafe, out safe)
                    && TryNum(tbSpine, out spine)
