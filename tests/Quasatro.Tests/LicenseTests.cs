@@ -80,11 +80,12 @@ namespace Quasatro.Tests
             Assert.True(LicenseManager.Watermark);
             Assert.False(LicenseManager.ExportBlocked);
 
-            now = now.AddDays(13.2);
+            DateTime start = now;
+            now = start.AddDays(13.2);
             Assert.Equal(1, LicenseManager.TrialDaysLeft);
             Assert.False(LicenseManager.ExportBlocked);
 
-            now = now.AddDays(0.8);
+            now = start.AddDays(14);
             Assert.Equal(LicenseStatus.TrialExpired, LicenseManager.Status);
             Assert.Equal(0, LicenseManager.TrialDaysLeft);
             Assert.True(LicenseManager.ExportBlocked);
