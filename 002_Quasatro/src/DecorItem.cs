@@ -88,6 +88,12 @@ namespace Quasatro
     {
         public string Name, Group;
         public Action<DecorItem> Apply;
+
+        /// <summary>Testo semplice: lascia al nuovo DecorItem le sue impostazioni predefinite.</summary>
+        public static TextPreset Plain()
+        {
+            return new TextPreset { Name = "Testo", Group = "", Apply = d => { } };
+        }
     }
 
     public class InstagramFont

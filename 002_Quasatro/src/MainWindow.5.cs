@@ -68,14 +68,14 @@ namespace Quasatro
                 // lies above it.
                 if (item == null) SelectFrame(f);
                 menu.Items.Add(Item("\uEB9F", "Aggiungi testo sulla foto", "",
-                    delegate { SelectFrame(f); AddPhotoText(TextPreset.Plain()); }));
+                    delegate { SelectFrame(f); InsertTextOnSelectedPhoto(TextPreset.Plain()); }));
                 menu.Items.Add(TextStylesMenu("Testo sulla foto con stile", "\uEB9F",
-                    delegate(TextPreset preset) { SelectFrame(f); AddPhotoText(preset); }));
+                    delegate(TextPreset preset) { SelectFrame(f); InsertTextOnSelectedPhoto(preset); }));
                 menu.Items.Add(new Separator());
             }
             // The right-click point is reused, so new text lands where the menu was opened.
-            menu.Items.Add(Item("\uE70F", "Aggiungi testo qui", "", delegate { AddTextAt(mm, 0, 0); }));
-            menu.Items.Add(TextStylesMenu("Testo qui con stile", "\uE70F", delegate(TextPreset p) { AddTextAt(mm, 0, 0, p); }));
+            menu.Items.Add(Item("\uE70F", "Aggiungi testo qui", "", delegate { InsertTextAt(TextPreset.Plain(), mm); }));
+            menu.Items.Add(TextStylesMenu("Testo qui con stile", "\uE70F", delegate(TextPreset p) { InsertTextAt(p, mm); }));
             if (f != null)
             {
                 menu.Items.Add(new Separator());
@@ -85,7 +85,7 @@ namespace Quasatro
                         delegate { RemovePhotoFromSpread(s, f); AfterContentChange(); }));
                 }
                 menu.Items.Add(Item("\uE81E", "Cambia layout della pagina", "L",
-                    delegate { DesignCurrent(); }));
+                    delegate { NextLayout(); }));
             }
             menu.PlacementTarget = spreadCanvas;
             menu.IsOpen = true;
