@@ -218,11 +218,9 @@ namespace Quasatro
             return new[] { PageWidthMm / 2, PageWidthMm + spine / 2, PageWidthMm * 1.5 + spine };
         }
 
-        static DataContractJsonSerializer Serializer()
-        {
-            return new DataContractJsonSerializer(typeof(AlbumProject),
-                new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
-        }
+        // Built once: ToJson runs on every undo snapshot.
+        static readonly DataContractJsonSerializer Serializer = new DataContractJsonSerializer(typeof(AlbumProject),
+            new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
 
         public string ToJson()
         {
@@ -230,7 +228,7 @@ namespace Quasatro
             {
                 using (var w = JsonReaderWriterFactory.CreateJsonWriter(ms, Encoding.UTF8, false, true, "  "))
                 {
-                    Serializer().WriteObject(w, this);
+                    Serializer.WriteObject(w, this);
                     w.Flush();
                 }
                 return Encoding.UTF8.GetString(ms.ToArray());
@@ -240,7 +238,7 @@ namespace Quasatro
         public static AlbumProject FromJson(string json)
         {
             using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(json)))
-                return (AlbumProject)Serializer().ReadObject(ms);
+                return (AlbumProject)Serializer.ReadObject(ms);
         }
 
         /// <summary>Writes the album and records the folder it was saved from.</summary>
