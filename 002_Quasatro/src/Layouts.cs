@@ -172,8 +172,8 @@ namespace Quasatro
             foreach (var comp in Compositions(k))
                 foreach (bool cols in new[] { false, true })
                 {
-                    // Una colonna sola o colonne da una foto sono già fra le righe.
-                    if (cols && (comp.Length == 1 || comp.All(c => c == 1))) continue;
+                    // Colonne tutte uguali sono già fra le righe (una colonna, colonne da una foto, c2.2 = r2.2, c2.2.2 = r3.3).
+                    if (cols && comp.All(c => c == comp[0])) continue;
                     foreach (bool weighted in new[] { false, true })
                     {
                         if (weighted && comp.All(c => c == comp[0])) continue;

@@ -354,14 +354,17 @@ namespace Quasatro
         {
             for (int i = 0; i < project.Photos.Count; i++)
                 if (map.ContainsKey(project.Photos[i])) project.Photos[i] = map[project.Photos[i]];
-            // Photo paths live in three places (the photo list, groups and frames), and all of
-            // them are remapped together.
+            // Photo paths live in four places (the photo list, groups, frames and page backgrounds),
+            // and all of them are remapped together.
             foreach (var g in project.Groups)
                 for (int i = 0; i < g.Photos.Count; i++)
                     if (map.ContainsKey(g.Photos[i])) g.Photos[i] = map[g.Photos[i]];
             foreach (var s in project.Spreads)
+            {
                 foreach (var f in s.Frames)
                     if (f.PhotoPath is not null && map.ContainsKey(f.PhotoPath)) f.PhotoPath = map[f.PhotoPath];
+                if (s.BackgroundPhoto is not null && map.ContainsKey(s.BackgroundPhoto)) s.BackgroundPhoto = map[s.BackgroundPhoto];
+            }
             // The selection still held the old paths.
             selectedPhotos.Clear();   // si riferivano ai vecchi percorsi
             AfterContentChange();

@@ -74,17 +74,18 @@ namespace Quasatro
             Add(res, typeof(ComboBoxItem), Control.ForegroundProperty, dark);
             Add(res, typeof(Menu), Control.BackgroundProperty, Brushes.Transparent, Control.ForegroundProperty, text);
             // Anche i sottomenu e i menu contestuali di sistema sono chiari: testo scuro, tranne le voci della barra
-            Style menuItem = Add(res, typeof(MenuItem), Control.ForegroundProperty, dark);
+            Style menuItem = Make(typeof(MenuItem), Control.ForegroundProperty, dark);
             foreach (MenuItemRole role in new[] { MenuItemRole.TopLevelHeader, MenuItemRole.TopLevelItem })
             {
                 var top = new Trigger { Property = MenuItem.RoleProperty, Value = role };
                 top.Setters.Add(new Setter(Control.ForegroundProperty, text));
                 menuItem.Triggers.Add(top);
             }
+            res[typeof(MenuItem)] = menuItem;
 
             // Pulsante: il modello di sistema passa all'azzurro chiaro al passaggio del mouse e
             // renderebbe illeggibile il testo chiaro, quindi un modello semplice con bordo oro
-            Style button = Add(res, typeof(Button), Control.BackgroundProperty, Brush("Bg3"), Control.ForegroundProperty, text,
+            Style button = Make(typeof(Button), Control.BackgroundProperty, Brush("Bg3"), Control.ForegroundProperty, text,
                 Control.BorderBrushProperty, line, Control.BorderThicknessProperty, new Thickness(1),
                 Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Center,
                 Control.VerticalContentAlignmentProperty, VerticalAlignment.Center,
@@ -92,6 +93,7 @@ namespace Quasatro
             button.Triggers.Add(When(UIElement.IsMouseOverProperty, true, Control.BorderBrushProperty, Brush("Accent")));
             button.Triggers.Add(When(Button.IsPressedProperty, true, Control.BackgroundProperty, Brush("Bg2")));
             button.Triggers.Add(When(UIElement.IsEnabledProperty, false, UIElement.OpacityProperty, 0.45));
+            res[typeof(Button)] = button;
 
             // Schede: il modello di sistema ha la scheda attiva bianca; qui la scheda attiva è sottolineata in oro.
             // Il Foreground della scheda resta chiaro perché passa anche al contenuto.
@@ -99,12 +101,17 @@ namespace Quasatro
                 System.Windows.Input.Cursors.Hand, Control.TemplateProperty, TabItemTemplate());
         }
 
-        private static Style Add(ResourceDictionary res, Type type, params object[] pairs)
+        // Le risorse dell'applicazione sigillano lo stile appena salvato: i trigger vanno aggiunti prima
+        private static void Add(ResourceDictionary res, Type type, params object[] pairs)
+        {
+            res[type] = Make(type, pairs);
+        }
+
+        private static Style Make(Type type, params object[] pairs)
         {
             var style = new Style(type);
             for (int i = 0; i < pairs.Length; i += 2)
                 style.Setters.Add(new Setter((DependencyProperty)pairs[i], pairs[i + 1]));
-            res[type] = style;
             return style;
         }
 
