@@ -115,17 +115,17 @@ namespace Quasatro
                 // Voting up gives at least 1, so a rejected layout (-1) goes straight to 1. For
                 // example, -1 becomes 1 and 2 becomes 3.
                 project.LayoutScores[key] = Math.Max(1, project.LayoutScore(key) + 1);
-                SetStatus("Layout «" + Layouts.FriendlyName(key) + "» tra i preferiti.");
                 AfterContentChange();
+                SetStatus("Layout «" + Layouts.FriendlyName(key) + "» tra i preferiti.");
             }
             else
             {
                 // A score of -1 marks the layout as rejected.
                 project.LayoutScores[key] = -1;
-                SetStatus("Layout «" + Layouts.FriendlyName(key) + "» rifiutato: non verrà più proposto.");
                 // NextLayout moves the spread off the rejected layout at once and calls
                 // AfterContentChange itself.
                 NextLayout();
+                SetStatus("Layout «" + Layouts.FriendlyName(key) + "» rifiutato: non verrà più proposto.");
             }
         }
 
@@ -411,7 +411,7 @@ namespace Quasatro
             var spread = project.Spreads[currentSpread];
             var photos = spread.PhotoPaths();
             DesignLibrary.ApplyTo(project, design, spread, photos);
-            selectedFrame = null;
+            ClearSelection();
             AfterContentChange();
             // Photos beyond the design's frame count are no longer in the spread, and the message
             // tells the user how many.
