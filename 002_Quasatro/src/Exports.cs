@@ -262,7 +262,7 @@ document.getElementById('start').onclick=function(){document.getElementById('int
 if(document.documentElement.requestFullscreen)document.documentElement.requestFullscreen().catch(function(){});
 if(music){a.currentTime=0;a.play().catch(function(){});}
 next();timer=setInterval(next,sec*1000);};
-document.onkeydown=function(e){if(e.key=='ArrowRight'&&i>=0){clearInterval(timer);next();timer=setInterval(next,sec*1000);}};
+document.onkeydown=function(e){if(e.key=='ArrowRight'&&i>=0){clearInterval(timer);next();if(i>=0)timer=setInterval(next,sec*1000);}};
 </script></body></html>";
 
         /// <summary>Crea una presentazione automatica HTML delle pagine, con musica di sottofondo.</summary>

@@ -312,7 +312,7 @@ namespace Quasatro
             RestoreHistory(historyIndex - 1);
         }
 
-        void Redo() { RestoreHistory(historyIndex + 1); }
+        void Redo() { if (commitTimer.IsEnabled) Commit(); RestoreHistory(historyIndex + 1); }
 
         /// <summary>
         /// Out-of-range indices are ignored, so undo at the oldest entry and redo at the newest do

@@ -42,6 +42,7 @@ namespace Quasatro
         bool SaveProject(bool saveAs)
         {
             if (commitTimer.IsEnabled) Commit();           // salva le modifiche pendenti nel progetto
+            string path = projectPath;
             if (saveAs || projectPath is null)
             {
                 var dlg = new SaveFileDialog
@@ -51,14 +52,15 @@ namespace Quasatro
                     Title = "Salva progetto"
                 };
                 if (dlg.ShowDialog(this) != true) return false;
-                // This runs before projectPath changes, so it removes the autosave tied to the old
-                // path (or the untitled one). Otherwise that file would be left behind.
-                TryDelete(AutosavePath());
-                projectPath = dlg.FileName;
+                path = dlg.FileName;
             }
             try
             {
-                project.Save(projectPath);
+                project.Save(path);
+                // Only once the new file is written, and before projectPath changes, the autosave
+                // tied to the old path (or the untitled one) is removed; a failed save keeps it.
+                TryDelete(AutosavePath());
+                projectPath = path;
                 // Once the project is saved, its autosave is no longer newer than the file and
                 // would only trigger a false recovery prompt.
                 TryDelete(AutosavePath());
