@@ -23,8 +23,7 @@ namespace Quasatro
 
         public static void Export(AlbumProject p, string path, Action<int, int> progress)
         {
-            // Matches Cols × Rows.
-            int perSheet = 12;
+            int perSheet = Cols * Rows;
             // Rounds up, so 25 spreads need 3 sheets. An empty album still produces one sheet.
             int sheets = Math.Max(1, (p.Spreads.Count + perSheet - 1) / perSheet);
             bool pdf = System.IO.Path.GetExtension(path).ToLowerInvariant() == ".pdf";
@@ -61,7 +60,7 @@ namespace Quasatro
         static BitmapSource RenderSheet(AlbumProject p, int sheet, int sheets, int perSheet, Action<int, int> progress)
         {
             // WPF units are 1/96 inch, so this converts mm to units.
-            double mm = 96.0 / 25.4;
+            double mm = Units.MmToPx;
             var root = new Canvas { Width = SheetW * mm, Height = SheetH * mm, Background = Brushes.White };
             var textBrush = new SolidColorBrush(Color.FromRgb(0x22, 0x22, 0x22));
             var gray = new SolidColorBrush(Color.FromRgb(0x77, 0x77, 0x77));
@@ -150,7 +149,7 @@ namespace Quasatro
 
         static FrameworkElement Outline(double x, double y, double w, double h)
         {
-            const double mmPx = 96.0 / 25.4;
+            const double mmPx = Units.MmToPx;
             var r = new Rectangle
             {
                 Width = w * mmPx, Height = h * mmPx,

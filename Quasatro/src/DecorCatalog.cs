@@ -61,7 +61,7 @@ namespace Quasatro
         private static void Set(DecorItem t, string text, string font, double pt, string color,
                                 double spacing = 0, bool upper = false)
         {
-            t.Kind = "testo";
+            t.Kind = DecorItem.TextKind;
             t.Text = text;
             t.FontFamily = font;
             t.FontSizePt = pt;

@@ -64,7 +64,7 @@ namespace Quasatro
                         {
                             Data = def.Stroke(w, h),
                             Stroke = brush,
-                            StrokeThickness = Math.Max(0.1, item.StrokeMm) * 3.7795275590551185,
+                            StrokeThickness = Math.Max(0.1, item.StrokeMm) * Units.MmToPx,
                             StrokeStartLineCap = PenLineCap.Round,
                             StrokeEndLineCap = PenLineCap.Round,
                             StrokeLineJoin = PenLineJoin.Round
@@ -93,7 +93,7 @@ namespace Quasatro
                 };
             }
             else if (item.Shadow)
-                panel.Effect = new DropShadowEffect { BlurRadius = 11.338582677165356, ShadowDepth = 3.023622047244095, Opacity = 0.45 };
+                panel.Effect = new DropShadowEffect { BlurRadius = 3 * Units.MmToPx, ShadowDepth = 0.8 * Units.MmToPx, Opacity = 0.45 };
             if (item.Rotation != 0)
             {
                 panel.RenderTransformOrigin = new Point(0.5, 0.5);

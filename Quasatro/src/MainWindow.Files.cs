@@ -438,7 +438,7 @@ namespace Quasatro
             var indexes = new List<int> { currentSpread };
             string path = dlg.FileName;
             StartBackgroundJob("Esportazione", (p, progress) => Exporters.ExportSpreads(p, indexes, path, false, progress),
-                string.Format("Spread esportato a {0} dpi (abbondanza inclusa): {1}", 300, path));
+                string.Format("Spread esportato a {0} dpi (abbondanza inclusa): {1}", Exporters.PrintDpi, path));
         }
 
         void ExportAll()
@@ -455,7 +455,7 @@ namespace Quasatro
             if (dlg.ShowDialog(this) != true) return;
             string path = dlg.FileName;
             StartBackgroundJob("Esportazione", (p, progress) => Exporters.ExportSpreads(p, all, path, true, progress),
-                string.Format("Album esportato a {0} dpi ({1} spread): {2}", 300, all.Count, path));
+                string.Format("Album esportato a {0} dpi ({1} spread): {2}", Exporters.PrintDpi, all.Count, path));
         }
 
         void ExportProof()

@@ -509,8 +509,6 @@ namespace Quasatro
         // Un riquadro col disegno dell'oggetto, mappato con DecorRenderer come tutto il resto
         Button Tile(DecorItem sample, string tooltip, RoutedEventHandler click)
         {
-            // 96 / 25.4 px per mm.
-            const double MM = 3.7795275590551185; // pixel per millimetro a 96 dpi
             // Setting Text and FontSizePt below therefore leaves the caller's sample untouched.
             DecorItem m = sample.Clone(); // il clone fotografa lo stato attuale al momento della costruzione
             double w, h;
@@ -521,13 +519,13 @@ namespace Quasatro
                 m.FontSizePt = 40;
                 // Larghezza del riquadro dal testo reale
                 double textW = m.FontSizePt * 0.3528 * tooltip.Length * (0.6 + m.Spacing) + 12;
-                w = Math.Max(60, textW) * MM;
-                h = Math.Max(24, w / MM / 2.6) * MM;
+                w = Math.Max(60, textW) * Units.MmToPx;
+                h = Math.Max(24, w / Units.MmToPx / 2.6) * Units.MmToPx;
                 // Il testo chiaro su bianco non si vedrebbe: sfondo scuro solo a quello
                 if (m.Color != "#FFFFFF" || m.LabelColor != null)
                     bg = new SolidColorBrush(Color.FromRgb(246, 241, 231));
             }
-            else { h = 40 * MM; w = Math.Min(80 * MM, h * sample.W / sample.H); }
+            else { h = 40 * Units.MmToPx; w = Math.Min(80 * Units.MmToPx, h * sample.W / sample.H); }
             System.Windows.Controls.Button b = new Button
             {
                 Width = m.IsText ? 112 : 72,

@@ -239,7 +239,7 @@ namespace Quasatro
                 {
                     PsdExporter.ExportSpreads(p, indexes, path, progress);
                 },
-                string.Format("PSD a livelli creati a {0} dpi ({1} file) in {2}", 300.0,
+                string.Format("PSD a livelli creati a {0} dpi ({1} file) in {2}", Exporters.PrintDpi,
                     indexes.Count, Path.GetDirectoryName(path)));
         }
 

@@ -29,7 +29,7 @@ namespace Quasatro
                 // two-digit, 1-based number, or "copertina" for the cover.
                 string file = indexes.Count == 1 ? Path.ChangeExtension(path, ".psd")
                     : Path.Combine(dir, baseName + "_" + (s.IsCover ? "copertina" : (i + 1).ToString("00")) + ".psd");
-                WriteSpread(p, s, file, 300);
+                WriteSpread(p, s, file, Exporters.PrintDpi);
                 if (progress != null) progress(n + 1, indexes.Count);
                 GC.Collect();
             }
@@ -112,7 +112,7 @@ namespace Quasatro
             if (bounds.IsEmpty) return;
 
             // 8 mm is about 30.2 units. The padded box is then cut to the canvas.
-            double pad = 8 * 96.0 / 25.4;
+            double pad = 8 * Units.MmToPx;
             bounds.Inflate(pad, pad);
             bounds.Intersect(new Rect(size));
             if (bounds.IsEmpty || bounds.Width < 1 || bounds.Height < 1) return;
