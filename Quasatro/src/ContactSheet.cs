@@ -99,8 +99,7 @@ namespace Quasatro
                 Spread s = p.Spreads[i];
                 double wmm = p.WidthFor(s) + 2 * p.BleedMm, hmm = p.PageHeightMm + 2 * p.BleedMm;
                 // dimensioniamo la facciata per farla stare nel riquadro rispettando il rapporto
-                double fitW = cell, fitH = cellH;
-                double scale = Math.Min(fitW / wmm, fitH / hmm);
+                double scale = Math.Min(cell / wmm, cellH / hmm);
                 double pw = wmm * scale, ph = hmm * scale;
                 // The 25.4 factors cancel, leaving scale × Dpi. For example, scale 0.1 gives 15,
                 // which is raised to the minimum of 20.

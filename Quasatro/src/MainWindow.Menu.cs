@@ -204,23 +204,22 @@ namespace Quasatro
                 MenuItem g = new MenuItem { Header = group == "Story" ? "Etichette story" : "Stili " + group };
                 foreach (TextPreset preset in DecorCatalog.Texts.Where(t => t.Group == group))
                 {
-                    TextPreset p = preset;
                     // The preset is applied to a throwaway item only to read the font, bold and
                     // italic that the menu entry previews.
                     DecorItem d = new DecorItem();
-                    p.Apply(d);
+                    preset.Apply(d);
                     MenuItem mi = new MenuItem
                     {
                         Header = new TextBlock
                         {
-                            Text = p.Name,
+                            Text = preset.Name,
                             FontFamily = FontLibrary.Resolve(d.FontFamily),
                             FontSize = 15,
                             FontStyle = d.Italic ? FontStyles.Italic : FontStyles.Normal,
                             FontWeight = d.Bold ? FontWeights.Bold : FontWeights.Normal
                         }
                     };
-                    mi.Click += delegate { action(p); };
+                    mi.Click += delegate { action(preset); };
                     g.Items.Add(mi);
                 }
                 sub.Items.Add(g);
@@ -303,9 +302,8 @@ namespace Quasatro
             {
                 MenuItem g = new MenuItem { Header = "Grafiche " + group, Icon = Glyph("\uE734", 14) };
                 ((TextBlock)g.Icon).Foreground = Theme.Brush("Accent");
-                foreach (GraphicDef d in DecorCatalog.Graphics.Where(x => x.Group == group))
+                foreach (GraphicDef def in DecorCatalog.Graphics.Where(x => x.Group == group))
                 {
-                    GraphicDef def = d;
                     MenuItem mi = new MenuItem { Header = def.Name };
                     mi.Click += delegate { InsertGraphic(def); };
                     g.Items.Add(mi);
@@ -318,9 +316,8 @@ namespace Quasatro
             System.Windows.Controls.MenuItem text = MenuHeader("_Testo");
             MenuItem igFonts = new MenuItem { Header = "Stile Instagram del testo selezionato", Icon = Glyph("\uE70F", 14) };
             ((TextBlock)igFonts.Icon).Foreground = Theme.Brush("Accent");
-            foreach (InstagramFont f in DecorCatalog.InstagramFonts)
+            foreach (InstagramFont font in DecorCatalog.InstagramFonts)
             {
-                InstagramFont font = f;
                 MenuItem mi = new MenuItem
                 {
                     Header = new TextBlock
@@ -341,9 +338,8 @@ namespace Quasatro
             // right.
             foreach (Tuple<string, int> a in new[] { Tuple.Create("A sinistra", 0), Tuple.Create("Al centro", 1), Tuple.Create("A destra", 2) })
             {
-                int val = a.Item2;
                 MenuItem mi = new MenuItem { Header = a.Item1 };
-                mi.Click += delegate { ApplyToSelectedText(it => it.Align = val); };
+                mi.Click += delegate { ApplyToSelectedText(it => it.Align = a.Item2); };
                 align.Items.Add(mi);
             }
             text.Items.Add(align);

@@ -533,8 +533,7 @@ namespace Quasatro
             };
             if (sfd.ShowDialog(this) != true) return;
             string path = sfd.FileName;
-            double seconds = sec;
-            StartBackgroundJob("Slideshow", (p, progress) => Exporters.WriteSlideshow(p, path, music, seconds, progress),
+            StartBackgroundJob("Slideshow", (p, progress) => Exporters.WriteSlideshow(p, path, music, sec, progress),
                 "Slideshow creato: apri " + path + " nel browser (tieni insieme la cartella slideshow_img).");
         }
 

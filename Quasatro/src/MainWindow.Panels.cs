@@ -67,14 +67,12 @@ namespace Quasatro
             var swatchBar = new WrapPanel();
             foreach (var color in Swatches)
             {
-                // Each swatch handler captures its own colour.
-                string c = color;
                 var sw = new Button
                 {
                     Width = 22, Height = 22, Margin = new Thickness(0, 0, 4, 4),
                     Background = SpreadRenderer.ParseBrush(color), ToolTip = color
                 };
-                sw.Click += (s, e) => SetBackground(c);
+                sw.Click += (s, e) => SetBackground(color);
                 swatchBar.Children.Add(sw);
             }
             designTab.Children.Add(swatchBar);

@@ -25,10 +25,9 @@ namespace Quasatro
         /// </summary>
         FrameworkElement BuildThumb(string path, bool used)
         {
-            double w = thumbSize;
             var image = new Image
             {
-                Height = w,
+                Height = thumbSize,
                 Stretch = Stretch.Uniform
             };
             RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.HighQuality);
@@ -111,7 +110,7 @@ namespace Quasatro
                     }
                 });
             }
-            Brush normal = broken ? (Brush)Theme.Brush("Danger") : Brushes.Transparent;
+            Brush normal = broken ? Theme.Brush("Danger") : Brushes.Transparent;
             Border border = new Border
             {
                 Child = panel,
@@ -362,7 +361,7 @@ namespace Quasatro
                 // The null check matters when nothing is selected: selectedFrame and selectedItem
                 // are then both null, and an untagged element would otherwise compare equal and
                 // show as selected.
-                bool sel = el.Tag != null && (el.Tag == (object)selectedFrame || el.Tag == (object)selectedItem);
+                bool sel = el.Tag != null && (el.Tag == selectedFrame || el.Tag == selectedItem);
                 Visibility v = sel ? Visibility.Visible : Visibility.Collapsed;
                 el.Children[el.Children.Count - 1].Visibility = v;
                 if (el.Tag is DecorItem) el.Children[el.Children.Count - 2].Visibility = v;
@@ -461,8 +460,7 @@ namespace Quasatro
                 {
                     DecorItem sample = new DecorItem();
                     t.Apply(sample);
-                    TextPreset pick = t;
-                    row.Children.Add(Tile(sample, t.Name, (s, e) => InsertTextSmart(pick)));
+                    row.Children.Add(Tile(sample, t.Name, (s, e) => InsertTextSmart(t)));
                 }
                 panel.Children.Add(row);
             }
@@ -478,8 +476,7 @@ namespace Quasatro
                     // Only the tile sample is recoloured; InsertGraphic receives the untouched
                     // definition.
                     if (d.Id == "polaroid" || d.Id == "fumetto") sample.Color = "#C9CCD1"; // anteprima in grigio chiaro
-                    GraphicDef def = d;
-                    row.Children.Add(Tile(sample, d.Name, (s, e) => InsertGraphic(def)));
+                    row.Children.Add(Tile(sample, d.Name, (s, e) => InsertGraphic(d)));
                 }
                 panel.Children.Add(row);
             }
@@ -552,11 +549,10 @@ namespace Quasatro
             }
             foreach (string c in DecorCatalog.Swatches)
             {
-                string color = c;
                 // "oro" is a named swatch rather than a colour code, so it gets a readable
                 // tooltip.
                 var b = new Button { Width = 20, Height = 20, Margin = new Thickness(0, 0, 3, 3), Background = DecorRenderer.MakeBrush(c), ToolTip = c == "oro" ? "Oro sfumato" : c };
-                b.Click += (s, e) => pick(color);
+                b.Click += (s, e) => pick(c);
                 row.Children.Add(b);
             }
             return row;
