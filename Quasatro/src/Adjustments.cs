@@ -103,7 +103,7 @@ namespace Quasatro
                     px[o] = Clamp(b); px[o + 1] = Clamp(g); px[o + 2] = Clamp(r);
                 }
             });
-            var res = System.Windows.Media.Imaging.BitmapSource.Create(w, h, src.DpiX, src.DpiY,
+            var res = BitmapSource.Create(w, h, src.DpiX, src.DpiY,
                 System.Windows.Media.PixelFormats.Bgra32, null, px, stride);
             res.Freeze();
             return res;

@@ -110,7 +110,7 @@ namespace Quasatro
                 double x0 = navH + col * (cell + colsX) + (cell - pw) / 2;
                 double y0 = headerH + row * (cellH + labelH + rowGap);
 
-                var image = new System.Windows.Controls.Image
+                var image = new Image
                 {
                     Source = img, Width = pw * mm, Height = ph * mm, Stretch = Stretch.Fill
                 };

@@ -316,12 +316,12 @@ document.onkeydown=function(e){if(e.key=='ArrowRight'&&i>=0){clearInterval(timer
                 {
                     // The left page starts at off and the right page right after it; this assumes
                     // every inner spread is two pages wide.
-                    var crop = new System.Windows.Media.Imaging.CroppedBitmap(bmp,
+                    var crop = new CroppedBitmap(bmp,
                         new System.Windows.Int32Rect(off + k * pw, off, pw, ph));
                     File.WriteAllBytes(Path.Combine(folder, $"carosello_{num}_{(k == 0 ? "a" : "b")}.jpg"), JpegBytes(crop, 92));
                 }
                 // storia 9:16 con la doppia pagina sul fondo dello spread
-                var spreadCrop = new System.Windows.Media.Imaging.CroppedBitmap(bmp,
+                var spreadCrop = new CroppedBitmap(bmp,
                     new System.Windows.Int32Rect(off, off, pw * 2, ph));
                 File.WriteAllBytes(Path.Combine(folder, $"storia_{num}.jpg"),
                     JpegBytes(Story(spreadCrop, sp.Background, p.Name), 92));
@@ -357,11 +357,11 @@ document.onkeydown=function(e){if(e.key=='ArrowRight'&&i>=0){clearInterval(timer
                 dc.DrawText(ft, new System.Windows.Point((1080 - ft.Width) / 2, r.Bottom + 60));
             }
             // At 96 dpi, drawing units equal pixels.
-            var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap(1080, 1920, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+            var bmp = new RenderTargetBitmap(1080, 1920, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
             bmp.Render(dv);
             // Drops the alpha channel before JPEG encoding. The result is frozen so it can be read
             // outside the thread that created it.
-            var conv = new System.Windows.Media.Imaging.FormatConvertedBitmap(bmp, System.Windows.Media.PixelFormats.Bgr24, null, 0);
+            var conv = new FormatConvertedBitmap(bmp, System.Windows.Media.PixelFormats.Bgr24, null, 0);
             conv.Freeze();
             return conv;
         }

@@ -52,7 +52,7 @@ namespace Quasatro
                 double s = Math.Min(1.0, maxPixel / (double)Math.Max(img.PixelWidth, img.PixelHeight));
                 // s is capped at 1, so small images are never enlarged. For example, 6000x4000 at
                 // maxPixel 1024 gives s of about 0.171, which makes about 1024x683.
-                if (s < 1) img = new TransformedBitmap(img, new System.Windows.Media.ScaleTransform(s, s));
+                if (s < 1) img = new TransformedBitmap(img, new ScaleTransform(s, s));
                 img = new WriteableBitmap(img);  // copies the pixels so the image no longer needs the stream closed below
             }
             // Only 3, 6 and 8 rotate. Every other value, including the mirrored ones, leaves the

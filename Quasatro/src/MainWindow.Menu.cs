@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using WPoint = System.Windows.Point;
 
 namespace Quasatro
 {
@@ -102,7 +101,7 @@ namespace Quasatro
         /// Centres the item on centerMm, or on the default centre, in the current spread, then
         /// selects it.
         /// </summary>
-        private void InsertItem(DecorItem item, WPoint? centerMm = null)
+        private void InsertItem(DecorItem item, Point? centerMm = null)
         {
             // If no spread exists yet, an empty one is created and made current, so the item
             // always has a page.
@@ -110,7 +109,7 @@ namespace Quasatro
             Spread sp = project.Spreads[currentSpread];
             // The default centre takes x from entry 2 of CentersFor and y from half the page
             // height. CentersFor must return at least three values.
-            WPoint c = centerMm ?? new WPoint(project.CentersFor(sp)[2], project.PageHeightMm / 2);
+            Point c = centerMm ?? new Point(project.CentersFor(sp)[2], project.PageHeightMm / 2);
             // Items are stored by their top-left corner, so the centre is shifted back by half the
             // size.
             item.X = c.X - item.W / 2;
@@ -157,7 +156,7 @@ namespace Quasatro
             InsertItem(NewText(preset, project.PageWidthMm * 0.9));
         }
 
-        private void InsertTextAt(TextPreset preset, WPoint mm)
+        private void InsertTextAt(TextPreset preset, Point mm)
         {
             InsertItem(NewText(preset, project.PageWidthMm * 0.9), mm);
         }
@@ -174,7 +173,7 @@ namespace Quasatro
             // Keeps the text's bottom edge 2 mm inside the photo. Example: a frame at Y 0 with H
             // 100 and a text 50 mm high puts the centre at min(78, 100 − 25 − 2) = 73.
             cy = Math.Min(cy, f.Y + f.H - d.H / 2 - 2);
-            InsertItem(d, new WPoint(f.X + f.W / 2, cy));
+            InsertItem(d, new Point(f.X + f.W / 2, cy));
             SetStatus("Testo inserito sulla foto: scrivi il tuo testo nel pannello a destra, trascinalo per spostarlo.");
         }
 
@@ -228,43 +227,43 @@ namespace Quasatro
         }
 
         // Barra dei menu: File · Modifica · Foto · Pagina · Inserisci · Testo · Esporta · Aiuto
-        private System.Windows.Controls.Menu BuildMenuBar()
+        private Menu BuildMenuBar()
         {
-            System.Windows.Controls.Menu m = new System.Windows.Controls.Menu
+            Menu m = new Menu
             {
                 VerticalAlignment = VerticalAlignment.Center
             };
 
             /* File */
-            System.Windows.Controls.MenuItem file = MenuHeader("_File");
+            MenuItem file = MenuHeader("_File");
             file.Items.Add(Item("\uE710", "Nuovo album", "Ctrl+N", delegate { NewProject(); }));
             file.Items.Add(Item("\uE8C8", "Nuovo da modello…", "", delegate { NewFromTemplate(); }));
             file.Items.Add(Item("\uE8E5", "Apri…", "Ctrl+O", delegate { OpenProject(); }));
-            file.Items.Add(new System.Windows.Controls.Separator());
+            file.Items.Add(new Separator());
             file.Items.Add(Item("\uE74E", "Salva", "Ctrl+S", delegate { SaveProject(false); }));
             file.Items.Add(Item("\uE74E", "Salva con nome…", "Ctrl+Maiusc+S", delegate { SaveProject(true); }));
             file.Items.Add(Item("\uE8C8", "Copia in altro formato (album genitori)…", "", delegate { CopyToOtherFormat(); }));
-            file.Items.Add(new System.Windows.Controls.Separator());
+            file.Items.Add(new Separator());
             file.Items.Add(Item("\uE749", "Esporta album per la stampa…", "Ctrl+E", delegate { ExportAll(); }));
             file.Items.Add(Item("\uE7C3", "Esporta pagina corrente…", "", delegate { ExportCurrent(); }));
-            file.Items.Add(new System.Windows.Controls.Separator());
+            file.Items.Add(new Separator());
             file.Items.Add(Item("\uE72B", "Esci", "Alt+F4", delegate { Close(); }));
             m.Items.Add(file);
 
             /* Modifica */
-            System.Windows.Controls.MenuItem edit = MenuHeader("_Modifica");
+            MenuItem edit = MenuHeader("_Modifica");
             edit.Items.Add(Item("\uE7A7", "Annulla", "Ctrl+Z", delegate { Undo(); }));
             edit.Items.Add(Item("\uE7A6", "Ripeti", "Ctrl+Y", delegate { Redo(); }));
-            edit.Items.Add(new System.Windows.Controls.Separator());
+            edit.Items.Add(new Separator());
             edit.Items.Add(Item("\uE8C8", "Duplica elemento selezionato", "Ctrl+D", delegate { DuplicateItem(); }));
             edit.Items.Add(Item("\uE74D", "Elimina selezione", "Canc", delegate { DeleteSelection(); }));
             m.Items.Add(edit);
 
             /* Foto */
-            System.Windows.Controls.MenuItem photo = MenuHeader("F_oto");
+            MenuItem photo = MenuHeader("F_oto");
             photo.Items.Add(Item("\uEB9F", "Importa foto…", "Ctrl+I", delegate { ImportPhotosDialog(); }));
             photo.Items.Add(Item("\uE71B", "Ricollega foto spostate…", "", delegate { RelinkMissing(); }));
-            photo.Items.Add(new System.Windows.Controls.Separator());
+            photo.Items.Add(new Separator());
             photo.Items.Add(Item("\uE823", "Raggruppa per orario…", "", delegate { GroupByTime(); }));
             photo.Items.Add(Item("\uE710", "Nuovo gruppo…", "", delegate { NewGroup(); }));
             photo.Items.Add(Item("\uE70F", "Rinomina gruppo…", "", delegate { RenameGroup(); }));
@@ -272,32 +271,32 @@ namespace Quasatro
             m.Items.Add(photo);
 
             /* Pagina */
-            System.Windows.Controls.MenuItem page = MenuHeader("_Pagina");
+            MenuItem page = MenuHeader("_Pagina");
             page.Items.Add(Item("\uE945", "Design automatico…", "", delegate { ShowAutoDesign(); }));
             page.Items.Add(Item("\uE8A9", "Riempimento automatico", "", delegate { AutoFill(); }));
             page.Items.Add(Item("\uE72C", "Ricrea tutti i layout", "", delegate { RelayoutAll(); }));
-            page.Items.Add(new System.Windows.Controls.Separator());
+            page.Items.Add(new Separator());
             page.Items.Add(Item("\uE710", "Aggiungi pagina", "Ins", delegate { AddSpread(false); }));
             page.Items.Add(Item("\uE8C8", "Duplica pagina", "", delegate { DuplicateSpread(); }));
             page.Items.Add(Item("\uE81E", "Cambia layout", "L", delegate { NextLayout(); }));
             page.Items.Add(Item("\uE72B", "Sposta indietro", "", delegate { MoveSpread(-1); }));
             page.Items.Add(Item("\uE72A", "Sposta avanti", "", delegate { MoveSpread(1); }));
             page.Items.Add(Item("\uE74D", "Elimina pagina", "", delegate { DeleteSpread(); }));
-            page.Items.Add(new System.Windows.Controls.Separator());
+            page.Items.Add(new Separator());
             page.Items.Add(Item("\uE734", "Crea / rifai copertina", "", delegate { MakeCover(); }));
-            page.Items.Add(new System.Windows.Controls.Separator());
+            page.Items.Add(new Separator());
             page.Items.Add(Item("\uEB9F", "Foto selezionata come sfondo", "", delegate { SetBackgroundPhoto(); }));
             page.Items.Add(Item("\uE74D", "Togli foto di sfondo", "", delegate { ClearBackgroundPhoto(); }));
             m.Items.Add(page);
 
             /* Inserisci */
-            System.Windows.Controls.MenuItem insert = MenuHeader("_Inserisci");
+            MenuItem insert = MenuHeader("_Inserisci");
             insert.Items.Add(Item("\uE70F", "Testo sul foglio", "T", delegate { InsertText(DefaultTextPreset("Instagram")); }));
             insert.Items.Add(Item("\uEB9F", "Testo sulla foto selezionata", "Maiusc+T", delegate { InsertTextOnSelectedPhoto(DefaultTextPreset("Instagram")); }));
-            insert.Items.Add(new System.Windows.Controls.Separator());
+            insert.Items.Add(new Separator());
             insert.Items.Add(TextStylesMenu("Testo sul foglio con stile", "\uE70F", p => InsertText(p)));
             insert.Items.Add(TextStylesMenu("Testo sulla foto con stile", "\uEB9F", p => InsertTextOnSelectedPhoto(p)));
-            insert.Items.Add(new System.Windows.Controls.Separator());
+            insert.Items.Add(new Separator());
             foreach (string group in new[] { "Luxury", "Instagram" })
             {
                 MenuItem g = new MenuItem { Header = "Grafiche " + group, Icon = Glyph("\uE734", 14) };
@@ -313,7 +312,7 @@ namespace Quasatro
             m.Items.Add(insert);
 
             /* Testo (stile Instagram del testo selezionato) */
-            System.Windows.Controls.MenuItem text = MenuHeader("_Testo");
+            MenuItem text = MenuHeader("_Testo");
             MenuItem igFonts = new MenuItem { Header = "Stile Instagram del testo selezionato", Icon = Glyph("\uE70F", 14) };
             ((TextBlock)igFonts.Icon).Foreground = Theme.Brush("Accent");
             foreach (InstagramFont font in DecorCatalog.InstagramFonts)
@@ -343,39 +342,39 @@ namespace Quasatro
                 align.Items.Add(mi);
             }
             text.Items.Add(align);
-            text.Items.Add(new System.Windows.Controls.Separator());
+            text.Items.Add(new Separator());
             text.Items.Add(Item("\uE734", "Ombra sì/no", "", delegate { ApplyToSelectedText(it => it.Shadow = !it.Shadow); }));
             text.Items.Add(Item("\uE734", "Neon sì/no", "", delegate { ApplyToSelectedText(it => it.Glow = !it.Glow); }));
             text.Items.Add(Item("\uE70F", "MAIUSCOLO sì/no", "", delegate { ApplyToSelectedText(it => it.Uppercase = !it.Uppercase); }));
             // A null LabelColor means no story label. Turning the label on always uses this fixed
             // colour, and turning it off discards any other colour.
             text.Items.Add(Item("\uE70F", "Etichetta story sì/no", "", delegate { ApplyToSelectedText(it => it.LabelColor = it.LabelColor == null ? "#E1306C" : null); }));
-            text.Items.Add(new System.Windows.Controls.Separator());
+            text.Items.Add(new Separator());
             text.Items.Add(Item("\uE8A9", "Centra nella pagina", "", delegate { CenterItem(); }));
             text.Items.Add(Item("\uE72A", "Porta avanti", "", delegate { MoveItemZ(1); }));
             text.Items.Add(Item("\uE72B", "Porta dietro", "", delegate { MoveItemZ(-1); }));
             m.Items.Add(text);
 
             /* Esporta */
-            System.Windows.Controls.MenuItem exp = MenuHeader("_Esporta");
+            MenuItem exp = MenuHeader("_Esporta");
             exp.Items.Add(Item("\uE749", "Album per la stampa (PDF / JPEG / TIFF)…", "", delegate { ExportAll(); }));
             exp.Items.Add(Item("\uE7C3", "Pagina corrente…", "", delegate { ExportCurrent(); }));
             exp.Items.Add(Item("\uE81E", "Album in PSD a livelli…", "", delegate { ExportPsd(true); }));
             exp.Items.Add(Item("\uE81E", "Pagina corrente in PSD a livelli…", "", delegate { ExportPsd(false); }));
             exp.Items.Add(Item("\uE8A9", "Indice dell'album (miniature)…", "", delegate { ExportContactSheet(); }));
-            exp.Items.Add(new System.Windows.Controls.Separator());
+            exp.Items.Add(new Separator());
             exp.Items.Add(Item("\uE890", "Bozza per il cliente…", "", delegate { ExportProof(); }));
             exp.Items.Add(Item("\uE786", "Slideshow con musica…", "", delegate { ExportSlideshow(); }));
             exp.Items.Add(Item("\uE72D", "Carosello e storie Instagram…", "", delegate { ExportSocialDialog(); }));
             m.Items.Add(exp);
 
             /* Aiuto */
-            System.Windows.Controls.MenuItem help = MenuHeader("_Aiuto");
+            MenuItem help = MenuHeader("_Aiuto");
             help.Items.Add(Item("\uE890", "Comandi e scorciatoie", "F1", delegate { ShowHelp(); }));
-            help.Items.Add(new System.Windows.Controls.Separator());
+            help.Items.Add(new Separator());
             help.Items.Add(Item("\uE734", "Licenza…", "", delegate { LicenseDialogs.ShowLicense(this); UpdateTitle(); }));
             help.Items.Add(Item("\uE890", "Contratto di licenza (EULA)", "", delegate { LicenseDialogs.ShowEula(this); }));
-            help.Items.Add(new System.Windows.Controls.Separator());
+            help.Items.Add(new Separator());
             help.Items.Add(Item("\uE786", "Cerca aggiornamenti", "", delegate { CheckUpdatesNow(); }));
             MenuItem autoUpd = new MenuItem { Header = "Controlla gli aggiornamenti all'avvio", IsCheckable = true, IsChecked = AppSettings.Current.CheckUpdates };
             // A checkable MenuItem flips IsChecked before Click fires, so the new state is the one
@@ -388,9 +387,9 @@ namespace Quasatro
             return m;
         }
 
-        private static System.Windows.Controls.MenuItem MenuHeader(string header)
+        private static MenuItem MenuHeader(string header)
         {
-            return new System.Windows.Controls.MenuItem { Header = header };
+            return new MenuItem { Header = header };
         }
 
         private void InsertTextOnSelectedPhoto(TextPreset preset)

@@ -514,7 +514,7 @@ namespace Quasatro
                 FontWeight = FontWeights.SemiBold,
                 FontSize = 11,
                 Foreground = active ? Theme.Brush("OnAccent") : Theme.Brush("TextMuted"),
-                LayoutTransform = new System.Windows.Media.RotateTransform(-90),
+                LayoutTransform = new RotateTransform(-90),
                 VerticalAlignment = VerticalAlignment.Center,
                 HorizontalAlignment = HorizontalAlignment.Center
             };

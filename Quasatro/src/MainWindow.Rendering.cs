@@ -523,7 +523,7 @@ namespace Quasatro
                     bg = new SolidColorBrush(Color.FromRgb(246, 241, 231));
             }
             else { h = 40 * Units.MmToPx; w = Math.Min(80 * Units.MmToPx, h * sample.W / sample.H); }
-            System.Windows.Controls.Button b = new Button
+            Button b = new Button
             {
                 Width = m.IsText ? 112 : 72,
                 Height = 44,

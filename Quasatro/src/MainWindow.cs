@@ -278,7 +278,7 @@ namespace Quasatro
                 target.BleedMm, target.SpineMm);
             var dialog = new Microsoft.Win32.SaveFileDialog
             {
-                Filter = MainWindow.ProjectFilter,
+                Filter = ProjectFilter,
                 Title = "Salva la copia in un nuovo file (l'album attuale non cambia)",
                 FileName = SafeFileName(copy.Name) + ".albumproj"
             };

@@ -84,7 +84,7 @@ namespace Quasatro
                 {
                     // Un file illeggibile si mette da parte (copia di sicurezza) e si va avanti:
                     // meglio perdere una preferenza di formato che bloccare tutti gli album.
-                    if (ex is System.Runtime.Serialization.SerializationException or System.Xml.XmlException or InvalidCastException)
+                    if (ex is SerializationException or XmlException or InvalidCastException)
                         SetAsideCorrupted();
                     // Only parse errors set the file aside; an I/O error leaves it in place.
                     // Either way the result is empty.

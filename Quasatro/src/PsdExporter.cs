@@ -166,7 +166,7 @@ namespace Quasatro
         /// </summary>
         static readonly short[] Ids = { -1, 0, 1, 2 };
 
-        public static PsdLayer Solid(string name, int w, int h, System.Windows.Media.Color c)
+        public static PsdLayer Solid(string name, int w, int h, Color c)
         {
             byte[] vals = { 255, c.R, c.G, c.B };
             var ch = new byte[4][];
