@@ -55,13 +55,14 @@ namespace Quasatro
                 var placed = new List<List<string>>();
                 foreach (var g in groups)
                 {
-                    // a keeps every page at or under max and z keeps pages at or over min where
-                    // possible; the group's proportional share is clamped between them, and a wins
-                    // if they conflict. E.g. 10 photos with min 2 and max 4 give 3 to 5 pages.
-                    int a = (int)Math.Ceiling(g.Count / (double)max);
-                    int z = Math.Max(1, g.Count / min);
+                    // minChunks keeps every page at or under max and maxChunks keeps pages at or
+                    // over min where possible; the group's proportional share is clamped between
+                    // them, and minChunks wins if they conflict. E.g. 10 photos with min 2 and max 4
+                    // give 3 to 5 pages.
+                    int minChunks = (int)Math.Ceiling(g.Count / (double)max);
+                    int maxChunks = Math.Max(1, g.Count / min);
                     int share = (int)Math.Round(g.Count / (double)available * target);
-                    int chunks = Math.Max(a, Math.Min(z, Math.Max(1, share)));
+                    int chunks = Math.Max(minChunks, Math.Min(maxChunks, Math.Max(1, share)));
                     placed.AddRange(Split(g, chunks));
                 }
 
@@ -92,9 +93,9 @@ namespace Quasatro
             {
                 // The first readable photo across all groups goes to the cover; it is null if none
                 // is readable.
-                string cluster = p.Groups.SelectMany(g => g.Photos).FirstOrDefault(ph => ImageLoader.IsReadable(ph));
+                string coverPhoto = p.Groups.SelectMany(g => g.Photos).FirstOrDefault(ph => ImageLoader.IsReadable(ph));
                 p.Spreads.RemoveAll(s => s.IsCover);
-                p.Spreads.Insert(0, CoverDesigner.Create(p, cluster));
+                p.Spreads.Insert(0, CoverDesigner.Create(p, coverPhoto));
             }
         }
 

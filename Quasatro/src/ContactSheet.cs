@@ -85,9 +85,9 @@ namespace Quasatro
             root.Children.Add(sub);
 
             // Griglia
-            double headerH = 26, navH = 12, colsX = 8, rowGap = 6, labelH = 6;
+            double headerH = 26, sideMargin = 12, colGap = 8, rowGap = 6, labelH = 6;
             // (297 - 24 - 16) / 3 ≈ 85.7 mm per column, with two 8 mm gaps between three columns.
-            double cell = (SheetW - 2 * navH - 2 * colsX) / Cols;
+            double cell = (SheetW - 2 * sideMargin - 2 * colGap) / Cols;
             // (210 - 26 - 10 - 18) / 4 - 6 = 33 mm of image height per row, leaving room for the
             // label.
             double cellH = (SheetH - headerH - 10 - (Rows - 1) * rowGap) / Rows - labelH;
@@ -107,7 +107,7 @@ namespace Quasatro
                 var img = SpreadRenderer.RenderBitmap(p, s, targetPx);
                 int col = k % Cols, row = k / Cols;
                 // Centred horizontally in the cell and aligned to the top of the row.
-                double x0 = navH + col * (cell + colsX) + (cell - pw) / 2;
+                double x0 = sideMargin + col * (cell + colGap) + (cell - pw) / 2;
                 double y0 = headerH + row * (cellH + labelH + rowGap);
 
                 var image = new Image
@@ -125,7 +125,7 @@ namespace Quasatro
                            (s.PhotoPaths().Count + (string.IsNullOrEmpty(s.BackgroundPhoto) ? 0 : 1)) + " foto",
                     FontSize = 3.2 * mm, Foreground = textBrush
                 };
-                Canvas.SetLeft(label, (navH + col * (cell + colsX)) * mm);
+                Canvas.SetLeft(label, (sideMargin + col * (cell + colGap)) * mm);
                 Canvas.SetTop(label, (y0 + ph + 1.2) * mm);
                 root.Children.Add(label);
                 if (progress != null) progress(i + 1, p.Spreads.Count);

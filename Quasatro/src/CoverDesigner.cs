@@ -28,7 +28,7 @@ namespace Quasatro
             // A blank name gives the default title, whose words are all in NotNames, so the
             // monogram becomes a heart.
             string title = string.IsNullOrWhiteSpace(p.Name) ? "Il nostro album" : p.Name.Trim();
-            var scripta = new DecorItem
+            var frontTitle = new DecorItem
             {
                 Text = title, FontFamily = "Palatino Linotype",
                 FontSizePt = Math.Max(14, Math.Min(36, W / 9)), Uppercase = true, Spacing = 0.28,
@@ -37,16 +37,16 @@ namespace Quasatro
             };
             // There are 0.3528 mm per point, and the box is two lines tall: 30 pt gives about 21.2
             // mm. The size itself is W / 9 clamped to 14–36, so a 300 mm page gives 33.3.
-            scripta.W = W * 0.85; scripta.H = scripta.FontSizePt * 0.3528 * 2;
-            scripta.X = W + spine + (W - scripta.W) / 2;
-            scripta.Y = H * 0.74 - scripta.H / 2;
-            s.Items.Add(scripta);
+            frontTitle.W = W * 0.85; frontTitle.H = frontTitle.FontSizePt * 0.3528 * 2;
+            frontTitle.X = W + spine + (W - frontTitle.W) / 2;
+            frontTitle.Y = H * 0.74 - frontTitle.H / 2;
+            s.Items.Add(frontTitle);
 
             // Spines under 6 mm get no text.
             if (spine >= 6)
             {
                 // Il titolo sul dorso, ruotato di 90°.
-                var costa = new DecorItem
+                var spineTitle = new DecorItem
                 {
                     Text = title, FontFamily = "Palatino Linotype", Uppercase = true, Spacing = 0.2,
                     Color = "#3A3A3A", FontSizePt = Math.Max(6, Math.Min(14, spine * 0.42 / 0.3528)),
@@ -55,11 +55,11 @@ namespace Quasatro
                 // The font size is 42% of the spine in mm converted to points, clamped to 6–14; a
                 // 12 mm spine gives 14.3, so 14. Because of the rotation, W runs along the spine's
                 // height.
-                costa.W = H * 0.7; costa.H = spine * 0.85;
+                spineTitle.W = H * 0.7; spineTitle.H = spine * 0.85;
                 // Centred on the spine's middle line, W + spine / 2.
-                costa.X = W + spine / 2 - costa.W / 2;
-                costa.Y = H / 2 - costa.H / 2;
-                s.Items.Add(costa);
+                spineTitle.X = W + spine / 2 - spineTitle.W / 2;
+                spineTitle.Y = H / 2 - spineTitle.H / 2;
+                s.Items.Add(spineTitle);
             }
 
             // The monogram is a square 28% of the page width, centred on the back cover.

@@ -154,8 +154,8 @@ namespace Quasatro
 
             double pad = label != null ? fontDip * 0.45 : 0;
             double vpad = label != null ? fontDip * 0.12 : 0;
-            double total2 = heights.Sum() + vpad * 2 * lines.Length;
-            double y = (ActualHeight - total2) / 2;
+            double blockHeight = heights.Sum() + vpad * 2 * lines.Length;
+            double y = (ActualHeight - blockHeight) / 2;
             for (int i = 0; i < lines.Length; i++)
             {
                 double x = item.Align == 0 ? pad

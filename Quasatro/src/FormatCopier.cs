@@ -16,7 +16,7 @@ namespace Quasatro
             double sx = pageW / src.PageWidthMm, sy = pageH / src.PageHeightMm;
             // Sizes without their own axis scale by the smaller ratio. From 200×200 to 300×250, sx
             // is 1.5, sy is 1.25, and they use 1.25.
-            double sMean = Math.Min(sx, sy);
+            double sMin = Math.Min(sx, sy);
 
             foreach (Spread s in p.Spreads)
             {
@@ -30,20 +30,20 @@ namespace Quasatro
                     // Widths and heights never fall below 1 mm.
                     f.X = l; f.W = Math.Max(1, r - l);
                     f.Y = t; f.H = Math.Max(1, b - t);
-                    f.CornerMm *= sMean; f.BorderMm *= sMean; f.FeatherMm *= sMean;
+                    f.CornerMm *= sMin; f.BorderMm *= sMin; f.FeatherMm *= sMin;
                 }
                 foreach (DecorItem d in s.Items)
                 {
                     // Decorations keep their proportions: only the centre follows the zone
                     // mapping.
                     double cx = axisX.Map(d.X + d.W / 2), cy = axisY.Map(d.Y + d.H / 2);
-                    d.W *= sMean; d.H *= sMean; d.FontSizePt *= sMean; d.StrokeMm *= sMean;
+                    d.W *= sMin; d.H *= sMin; d.FontSizePt *= sMin; d.StrokeMm *= sMin;
                     d.X = cx - d.W / 2; d.Y = cy - d.H / 2;
                 }
             }
 
             p.PageWidthMm = pageW; p.PageHeightMm = pageH; p.BleedMm = bleed; p.SpineMm = spine;
-            p.MarginMm *= sMean; p.GapMm *= sMean; p.SafeMm *= sMean;
+            p.MarginMm *= sMin; p.GapMm *= sMin; p.SafeMm *= sMin;
             // The name shows the size in cm, so 300×250 mm becomes "(30×25)".
             p.Name = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} ({1:0.#}×{2:0.#})",
                                    src.Name, pageW / 10.0, pageH / 10.0);

@@ -392,7 +392,7 @@ namespace Quasatro
         private CheckBox chkItemGlow;
         public static bool SkipStartupRecovery;
 
-        // Controlli / navigazione nuovi
+        // Controlli / navigazione
         private Button problemLink;
         private int stripFilter;
         private double thumbSize = 118;

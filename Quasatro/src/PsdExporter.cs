@@ -188,22 +188,22 @@ namespace Quasatro
             int stride = w * 4;
             var px = new byte[stride * h];
             bmp.CopyPixels(px, stride, 0);
-            var a = new byte[w * h]; var r = new byte[w * h]; var gC = new byte[w * h]; var b = new byte[w * h];
+            var a = new byte[w * h]; var r = new byte[w * h]; var g = new byte[w * h]; var b = new byte[w * h];
             bool any = false;
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
                 {
                     int o = y * stride + x * 4, k = y * w + x;
-                    byte A = px[o + 3];
-                    a[k] = A;
+                    byte alpha = px[o + 3];
+                    a[k] = alpha;
                     // Fully transparent pixels keep 0 in their colour channels.
-                    if (A == 0) continue;
+                    if (alpha == 0) continue;
                     any = true;
-                    b[k] = Unmul(px[o], A); gC[k] = Unmul(px[o + 1], A); r[k] = Unmul(px[o + 2], A);
+                    b[k] = Unmul(px[o], alpha); g[k] = Unmul(px[o + 1], alpha); r[k] = Unmul(px[o + 2], alpha);
                 }
             // Null when every pixel is fully transparent.
             if (!any) return null;
-            var chans = new[] { a, r, gC, b };
+            var chans = new[] { a, r, g, b };
             var enc = new byte[4][];
             for (int i = 0; i < 4; i++) enc[i] = PackBits.Channel(chans[i], w, h, false);
             return new PsdLayer { Name = name, Left = left, Top = top, Width = w, Height = h, Channels = enc };
