@@ -171,9 +171,9 @@ namespace Quasatro
             };
             var tabs = new[]
             {
-                Tuple.Create("Testi e grafiche", (FrameworkElement)decorTab),
-                Tuple.Create("Pagina e foto", (FrameworkElement)designTab),
-                Tuple.Create("Album", (FrameworkElement)pageTab)
+                Tuple.Create("Testi e grafiche", decorTab),
+                Tuple.Create("Pagina e foto", designTab),
+                Tuple.Create("Album", pageTab)
             };
             foreach (var t in tabs)
             {
